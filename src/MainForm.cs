@@ -351,6 +351,7 @@ namespace VeltaVo
                         // Needed because removing from the List<T> does not notify the binding
                         // source.
                         this.printerBindingSource.ResetBindings(false);
+                        lblTotalPrinters.Text = $"Total Printers: {printerConfigs.Count}";
                     }
                 }
             }
@@ -749,6 +750,7 @@ namespace VeltaVo
             // 
             // dgvPrinters
             // 
+            this.dgvPrinters.AllowUserToAddRows = false;
             this.dgvPrinters.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.dgvPrinters.Location = new Point(12, 131);
             this.dgvPrinters.Name = "dgvPrinters";

@@ -175,7 +175,7 @@ namespace VeltaVo.Networking
             using (var reader = new StreamReader(req.InputStream, Encoding.UTF8))
                 body = await reader.ReadToEndAsync();
 
-            if (string.IsNullOrEmpty(body)) return;
+            if (string.IsNullOrEmpty(body)) { try { res.Close(); } catch { } return; }
 
             string trimmedBody = body.Trim();
             
