@@ -22,6 +22,8 @@ namespace VeltaVo.Tests
 
         public MainFormTests()
         {
+            // The test thread pumps no messages, so awaits must not post back to it.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             File.Delete("printers_config.json");
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "activation.dat"));
             form = new MainForm();
@@ -35,6 +37,7 @@ namespace VeltaVo.Tests
             ((LocalServer)typeof(MainForm).GetField("localServer", Private).GetValue(form)).Stop();
             ((NotifyIcon)typeof(MainForm).GetField("trayIcon", Private).GetValue(form)).Dispose();
             form.Dispose();
+            Utils.UsageTracker.OnUsageChanged = null;
         }
 
         private T Find<T>(string name) where T : Control => (T)form.Controls.Find(name, true).Single();
