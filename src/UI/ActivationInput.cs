@@ -32,6 +32,7 @@ namespace VeltaVo.UI
             this.Controls.AddRange(new Control[] { lblHwid, txtHwid, lblKey, txtKey, btnOk, btnCancel });
             this.AcceptButton = btnOk;
             this.CancelButton = btnCancel;
+            this.ActiveControl = txtKey;
         }
 
         /// <summary>
