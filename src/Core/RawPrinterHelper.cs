@@ -49,7 +49,7 @@ namespace VeltaVo.Core
             string step = "OpenPrinter";
             var di = new DOCINFOA { pDocName = "VeltaVo Document", pDataType = "RAW" };
 
-            if (OpenPrinter(printerName.Normalize(), out hPrinter, IntPtr.Zero))
+            if (OpenPrinter(printerName, out hPrinter, IntPtr.Zero))
             {
                 step = "StartDocPrinter";
                 if (StartDocPrinter(hPrinter, 1, di))
