@@ -24,7 +24,7 @@ namespace VeltaVo.Core
                     int newPixel = gray < 128 ? 0 : 255;
                     // Each pixel is thresholded at 128, and its error goes 7/16 right, 3/16
                     // down-left, 5/16 down and 1/16 down-right. For example, gray 100 becomes 0
-                    // and adds 43 (43.75 truncated) to the right neighbour. Every pixel is
+                    // and adds 44 (43.75 rounded) to the right neighbour. Every pixel is
                     // thresholded when the scan reaches it, so the output holds only 0 and 255.
                     int error = gray - newPixel;
 
@@ -49,7 +49,7 @@ namespace VeltaVo.Core
         {
             Color c = bmp.GetPixel(x, y);
             int gray = (int)(c.R * 0.3 + c.G * 0.59 + c.B * 0.11);
-            int newGray = (int)(gray + error * factor);
+            int newGray = (int)Math.Round(gray + error * factor);
             newGray = Math.Max(0, Math.Min(255, newGray));
             bmp.SetPixel(x, y, Color.FromArgb(newGray, newGray, newGray));
         }

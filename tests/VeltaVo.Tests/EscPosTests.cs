@@ -61,6 +61,15 @@ namespace VeltaVo.Tests
                     Assert.Equal(Color.FromArgb(100, 100, 100), gradient.GetPixel(25, 0));
                 }
             }
+            // White behind rendered text stays white: rounding, not truncation, carries the error.
+            using (var text = ArabicTextRenderer.RenderArabicText("Shop Name\nTotal  7.25\nThank you", 512))
+            using (var dithered = Dithering.ApplyFloydSteinberg(text))
+            {
+                int right = (from x in Enumerable.Range(0, 512) from y in Enumerable.Range(0, text.Height)
+                             where text.GetPixel(x, y).ToArgb() != Color.White.ToArgb() select x).Max();
+                Assert.Empty(from x in Enumerable.Range(right + 1, 511 - right) from y in Enumerable.Range(0, text.Height)
+                             where dithered.GetPixel(x, y).R == 0 select x);
+            }
         }
     }
 }
