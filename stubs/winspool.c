@@ -57,7 +57,8 @@ DWORD StartDocPrinterA(void *handle, DWORD level, DOC_INFO_1A *info)
   p->job_id = cupsCreateJob(p->http, p->name, title, 0, NULL);
   p->started = 0;
   p->written = 0;
-  return p->job_id > 0 ? (DWORD)p->job_id : 0;
+  /* RawPrinterHelper reads the result as a bool, so a job id such as 256 would read as false. */
+  return p->job_id > 0 ? 1 : 0;
 }
 
 BOOL StartPagePrinter(void *handle)
