@@ -367,14 +367,14 @@ namespace VeltaVo.Core
         }
 
         /// <summary>
-        /// Matches on the name only, ignoring case. Because "printer" is one of the substrings, a
-        /// name like "Office Printer" also counts as thermal.
+        /// Matches on the name only, ignoring case, so a name like "Office Printer" does not count
+        /// as thermal while "XPrinter" does.
         /// </summary>
         private static bool IsThermalPrinter(string name)
         {
             if (string.IsNullOrEmpty(name)) return false;
             string n = name.ToLower();
-            return n.Contains("pos") || n.Contains("thermal") || n.Contains("printer") || 
+            return n.Contains("pos") || n.Contains("thermal") || 
                    n.Contains("xp-") || n.Contains("80mm") || n.Contains("58mm") || 
                    n.Contains("receipt") || n.Contains("xprinter") || n.Contains("hprt");
         }

@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -152,6 +153,10 @@ namespace VeltaVo.Tests
             Assert.StartsWith("%!PS", ps);
             Assert.Contains("%%Pages: 1", ps);
             Assert.Equal(-1, Printed.IndexOf(job, GsV0));
+            // Only the receipt printers' names count: "Printer" alone does not.
+            var isThermal = typeof(PrinterManager).GetMethod("IsThermalPrinter", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.False((bool)isThermal.Invoke(null, new object[] { "Office Printer" }));
+            Assert.True((bool)isThermal.Invoke(null, new object[] { "XPrinter" }));
         }
 
         [Fact]
@@ -172,6 +177,7 @@ namespace VeltaVo.Tests
             // Gray 100 is below the threshold: without dithering every pixel would be black.
             Assert.Contains(bits, b => b != 0xFF);
             Assert.Contains(bits, b => b != 0x00);
+
         }
 
         [Fact]
