@@ -393,15 +393,16 @@ namespace VeltaVo.Core
                 bool isRawRaster = false;
 
                 // 1. ATTEMPT RAW RASTER DECODE (What ePos SDK sends for native Arabic)
-                if (width == 0 && rawBytes.Length > 100)
+                // PNG and JPEG files are known by their first bytes and skip this step.
+                bool isEncodedImage = rawBytes.Length > 3 && ((rawBytes[0] == 0x89 && rawBytes[1] == 0x50 && rawBytes[2] == 0x4E && rawBytes[3] == 0x47) || (rawBytes[0] == 0xFF && rawBytes[1] == 0xD8 && rawBytes[2] == 0xFF));
+                if (width == 0 && rawBytes.Length > 100 && !isEncodedImage)
                 {
                     // Brute force check for any width that matches the data size
                     int[] commonWidths = { 512, 576, 384 };
                     // Widths are tried in the order 512, 576, 384, and the first whose bytes per
                     // row divide the payload wins. For example, 7200 bytes is not a multiple of 64
                     // but is a multiple of 72, so it decodes as 576 by 100. This runs before the
-                    // PNG/JPEG attempt, so an encoded file whose length happens to divide evenly
-                    // is read as raster.
+                    // PNG/JPEG attempt, which is why encoded files are recognised above.
                     foreach (int w in commonWidths)
                     {
                         if ((rawBytes.Length % (w / 8)) == 0)

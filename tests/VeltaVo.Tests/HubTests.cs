@@ -178,6 +178,21 @@ namespace VeltaVo.Tests
             Assert.Contains(bits, b => b != 0xFF);
             Assert.Contains(bits, b => b != 0x00);
 
+            // A PNG whose length is a whole number of 512-, 576- or 384-dot rows is still a PNG.
+            byte[] file = null;
+            int w = 15;
+            while (file == null)
+                using (var bmp = new Bitmap(++w, 6))
+                using (var ms = new MemoryStream())
+                {
+                    var random = new Random(w);
+                    for (int x = 0; x < w; x++) for (int y = 0; y < 6; y++) bmp.SetPixel(x, y, Color.FromArgb(random.Next(256), 0, 0));
+                    bmp.Save(ms, ImageFormat.Png);
+                    if (ms.Length > 100 && new[] { 64, 72, 48 }.Any(n => ms.Length % n == 0)) file = ms.ToArray();
+                }
+            job = await PrintOn("POS-80", "{\"job_type\":\"image\",\"content\":\"" + Convert.ToBase64String(file) + "\"}");
+            header = Printed.IndexOf(job, GsV0);
+            Assert.Equal(new byte[] { (byte)((w + 7) / 8), 0, 6, 0 }, job.Skip(header + 4).Take(4));
         }
 
         [Fact]
