@@ -60,6 +60,11 @@ namespace VeltaVo
         /// second LocalServer.
         /// </summary>
         private bool _isLoadingSettings = false;
+        /// <summary>
+        /// Beside the executable, so a start from another folder, such as the logon task's, finds
+        /// the same list.
+        /// </summary>
+        private static readonly string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "printers_config.json");
 
         private IContainer components = null;
         private CheckedListBox chkPrinters;
@@ -408,16 +413,12 @@ namespace VeltaVo
             lblTotalPrinters.Text = $"Total Printers: {printerConfigs.Count}";
         }
 
-        /// <summary>
-        /// The relative file name is resolved against the process's current directory, not the
-        /// executable's folder.
-        /// </summary>
         private void LoadPrintersFromConfig()
         {
-            if (File.Exists("printers_config.json"))
+            if (File.Exists(configPath))
             {
                 try {
-                    var json = File.ReadAllText("printers_config.json");
+                    var json = File.ReadAllText(configPath);
                     // A file that holds JSON null gives an empty list; a read or parse error
                     // leaves the previous list in place.
                     printerConfigs = JsonConvert.DeserializeObject<List<PrinterConfig>>(json) ?? new List<PrinterConfig>();
@@ -444,7 +445,7 @@ namespace VeltaVo
         private void SavePrinterDataAndRestart()
         {
             try {
-                File.WriteAllText("printers_config.json", JsonConvert.SerializeObject(printerConfigs));
+                File.WriteAllText(configPath, JsonConvert.SerializeObject(printerConfigs));
                 var enabled = printerConfigs.Where(p => p.IsEnabled).ToList();
 
                 if (localServer != null) localServer.UpdatePrinters(enabled);

@@ -18,13 +18,18 @@ namespace VeltaVo.Tests
     public class MainFormTests : IDisposable
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        private static readonly string ConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "printers_config.json");
+        private readonly string startFolder = Environment.CurrentDirectory;
         private readonly MainForm form;
 
         public MainFormTests()
         {
             // The test thread pumps no messages, so awaits must not post back to it.
             WindowsFormsSynchronizationContext.AutoInstall = false;
+            // Started from another folder, as the logon task does: the list stays beside the program.
+            Environment.CurrentDirectory = Path.GetTempPath();
             File.Delete("printers_config.json");
+            File.Delete(ConfigPath);
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "activation.dat"));
             form = new MainForm();
             form.Show();
@@ -38,6 +43,7 @@ namespace VeltaVo.Tests
             ((NotifyIcon)typeof(MainForm).GetField("trayIcon", Private).GetValue(form)).Dispose();
             form.Dispose();
             Utils.UsageTracker.OnUsageChanged = null;
+            Environment.CurrentDirectory = startFolder;
         }
 
         private T Find<T>(string name) where T : Control => (T)form.Controls.Find(name, true).Single();
@@ -49,7 +55,7 @@ namespace VeltaVo.Tests
             Application.DoEvents();
         }
 
-        private static List<PrinterConfig> Saved() => JsonConvert.DeserializeObject<List<PrinterConfig>>(File.ReadAllText("printers_config.json"));
+        private static List<PrinterConfig> Saved() => JsonConvert.DeserializeObject<List<PrinterConfig>>(File.ReadAllText(ConfigPath));
 
         [Fact]
         public async Task Add_GivesPortsFrom1989_SavesAndOpensThem()
