@@ -712,9 +712,9 @@ namespace VeltaVo.Core
         }
         
         /// <summary>
-        /// Writes the decoded PDF to a GUID-named file in the temp folder and hands it to the
-        /// program registered for the shell print verb on .pdf files. If none is registered,
-        /// Process.Start throws and the error is logged.
+        /// Writes the decoded PDF to a GUID-named file in the temp folder and hands it, with the
+        /// printer's name, to the program registered for the shell printto verb on .pdf files. If
+        /// none is registered, Process.Start throws and the error is logged.
         /// </summary>
         private static void PrintStandardPdf(string printerName, string base64Pdf)
         {
@@ -723,12 +723,11 @@ namespace VeltaVo.Core
                 string tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".pdf");
                 File.WriteAllBytes(tempPath, Convert.FromBase64String(CleanBase64(base64Pdf)));
 
-                // Use Shell Execute "print" verb. 
-                // NOTE: This uses the Windows default printer if printerName is not the default,
-                // but usually it prints to the printer assigned to the PDF file extension handler.
+                // Use Shell Execute "printto" verb, whose argument names the printer.
                 
                 System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo();
-                info.Verb = "print";
+                info.Verb = "printto";
+                info.Arguments = $"\"{printerName}\"";
                 info.FileName = tempPath;
                 info.CreateNoWindow = true;
                 info.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
