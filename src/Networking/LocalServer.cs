@@ -98,7 +98,15 @@ namespace VeltaVo.Networking
                                         }
                                     } catch {}
 
-                                    listener.Start();
+                                    try { listener.Start(); }
+                                    catch (HttpListenerException) {
+                                        // Numeric addresses need a URL reservation, so without
+                                        // admin rights only localhost binds.
+                                        listener.Close();
+                                        listener = new HttpListener();
+                                        listener.Prefixes.Add($"http://localhost:{port}/");
+                                        listener.Start();
+                                    }
                                 }
                                 catch (Exception fallbackError) {
                                     LogManager.Log($"Critical: Failed to start listener on port {port} even with fallbacks: {fallbackError.Message}");
