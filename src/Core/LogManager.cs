@@ -58,6 +58,7 @@ namespace VeltaVo.Core
                 var lines = File.ReadAllLines(logPath).ToList();
                 DateTime now = DateTime.Now;
                 var keepLines = new System.Collections.Generic.List<string>();
+                bool keepEntry = true;
 
                 foreach (var line in lines)
                 {
@@ -68,21 +69,23 @@ namespace VeltaVo.Core
                     {
                         // The timestamp fills positions 1 to 19 inside the brackets. Lines of 20
                         // characters or fewer, lines not starting with "[", and lines whose date
-                        // fails to parse are all kept regardless of age.
+                        // fails to parse belong to the entry above them, such as a stack trace,
+                        // and are kept or dropped with it.
                         try
                         {
                             string dateStr = line.Substring(1, 19);
                             DateTime lineTime = DateTime.ParseExact(dateStr, "yyyy-MM-dd HH:mm:ss", null);
                             // Both times are local. An entry logged 23 hours ago stays, and one
                             // logged 25 hours ago is dropped.
-                            if ((now - lineTime).TotalHours < 24)
+                            keepEntry = (now - lineTime).TotalHours < 24;
+                            if (keepEntry)
                             {
                                 keepLines.Add(line);
                             }
                         }
-                        catch { keepLines.Add(line); }
+                        catch { if (keepEntry) keepLines.Add(line); }
                     }
-                    else
+                    else if (keepEntry)
                     {
                         keepLines.Add(line);
                     }
