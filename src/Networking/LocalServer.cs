@@ -238,7 +238,7 @@ namespace VeltaVo.Networking
                         LogManager.Log($"[Action] Printing JSON job Type: {printReq.job_type}");
                         await PrinterManager.Print(printerName, printReq.content, true, printReq.job_type == "text" ? PrinterManager.PrinterType.EscPos : PrinterManager.PrinterType.Standard, printReq.job_type);
                     }
-                } catch { 
+                } catch (JsonException) { 
                     LogManager.Log($"[Action] JSON parsing failed, falling back to Plain Text");
                     await PrinterManager.Print(printerName, body, true, PrinterManager.PrinterType.EscPos, "text"); 
                 }
