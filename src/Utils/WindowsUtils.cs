@@ -49,9 +49,12 @@ namespace VeltaVo.Utils
                     UseShellExecute = false,
                     RedirectStandardOutput = true
                 };
-                var p = Process.Start(psi);
-                p.WaitForExit();
-                return p.ExitCode == 0;
+                using (var p = Process.Start(psi))
+                {
+                    p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    return p.ExitCode == 0;
+                }
             }
             catch { return false; }
         }
