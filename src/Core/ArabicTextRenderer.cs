@@ -49,8 +49,8 @@ namespace VeltaVo.Core
                     g.Clear(Color.White);
                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                     using (Font font = new Font("Arial", fontSize, FontStyle.Bold))
+                    using (StringFormat format = new StringFormat())
                     {
-                        StringFormat format = new StringFormat();
                         format.Alignment = StringAlignment.Far;
                         format.FormatFlags = StringFormatFlags.DirectionRightToLeft;
                         g.DrawString(text, font, Brushes.Black, new RectangleF(0, 0, width, height), format);
