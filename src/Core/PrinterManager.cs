@@ -529,7 +529,7 @@ namespace VeltaVo.Core
                         // Setup drawing area compatible with Margins(0)
                         float x = Math.Max(0, 15 - ev.PageSettings.HardMarginX);
                         float y = Math.Max(0, 15 - ev.PageSettings.HardMarginY);
-                        ev.Graphics.DrawString(text, new Font("Arial", 10), Brushes.Black, x, y);
+                        using (Font font = new Font("Arial", 10)) ev.Graphics.DrawString(text, font, Brushes.Black, x, y);
                     } catch { }
                 };
                 
@@ -699,10 +699,14 @@ namespace VeltaVo.Core
                             LogManager.LogError("PrintPage Inner", innerEx);
                         }
                     };
-                    pd.Print();
-                    // Disposed only after Print has returned, because PrintPage still draws from
-                    // it.
-                    img.Dispose();
+                    try { pd.Print(); }
+                    finally
+                    {
+                        // Disposed only after Print has returned or thrown, because PrintPage
+                        // still draws from it.
+                        img.Dispose();
+                        pd.Dispose();
+                    }
                 }
             }
             catch (Exception ex) 
