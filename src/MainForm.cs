@@ -654,12 +654,13 @@ namespace VeltaVo
 
         protected override void Dispose(bool disposing)
         {
-            // Only the designer container is disposed here; the tray icon and server are separate
-            // fields and are not released here.
+            // The designer container and the tray icon are disposed here, so no icon stays in the
+            // tray after exit; the server is a separate field and is not released here.
             if (disposing && components != null)
             {
                 components.Dispose();
             }
+            if (disposing) trayIcon?.Dispose();
             base.Dispose(disposing);
         }
 
