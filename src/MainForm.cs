@@ -439,8 +439,8 @@ namespace VeltaVo
         }
 
         /// <summary>
-        /// Writes the whole list, then passes only enabled printers to the server; any exception is
-        /// swallowed, and a failed write also skips the server update.
+        /// Writes the whole list, then passes only enabled printers to the server; a failed write
+        /// skips the server update and is shown to the user.
         /// </summary>
         private void SavePrinterDataAndRestart()
         {
@@ -451,7 +451,9 @@ namespace VeltaVo
                 if (localServer != null) localServer.UpdatePrinters(enabled);
 
                 UpdateUI();
-            } catch {}
+            } catch (Exception ex) {
+                MessageBox.Show("The printer list could not be saved.\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void UpdateGridUrls()
