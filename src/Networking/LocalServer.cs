@@ -138,8 +138,7 @@ namespace VeltaVo.Networking
             {
                 try {
                     var context = await listener.GetContextAsync();
-                    var ctx = context;
-                    _ = Task.Run(() => ProcessRequest(ctx, printerName));
+                    _ = Task.Run(() => ProcessRequest(context, printerName));
                 }
                 catch { }
             }
