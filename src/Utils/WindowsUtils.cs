@@ -22,18 +22,17 @@ namespace VeltaVo.Utils
         {
             try
             {
-                string taskName = AppName;
                 string exePath = Application.ExecutablePath;
 
                 if (startApp)
                 {
                     // Create high-privilege logon task
-                    RunSchtasks($"/Create /F /RL HIGHEST /SC ONLOGON /TN \"{taskName}\" /TR \"\\\"{exePath}\\\"\" /DELAY 0000:10");
+                    RunSchtasks($"/Create /F /RL HIGHEST /SC ONLOGON /TN \"{AppName}\" /TR \"\\\"{exePath}\\\"\" /DELAY 0000:10");
                 }
                 else
                 {
                     // Remove High-priority task
-                    RunSchtasks($"/Delete /F /TN \"{taskName}\"");
+                    RunSchtasks($"/Delete /F /TN \"{AppName}\"");
                 }
             }
             catch (Exception ex) { LogManager.LogError("SetStartup", ex, false); }
