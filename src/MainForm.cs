@@ -285,9 +285,7 @@ namespace VeltaVo
              // Hand cursor on hover for Port and IP cells
              dgvPrinters.CellMouseEnter += (s, e) =>
              {
-                 // Indexes 2 and 3 are Port and IP only because of the order the columns are added
-                 // above; reordering the columns changes which cells show the hand cursor.
-                 if (e.RowIndex >= 0 && (e.ColumnIndex == 2 || e.ColumnIndex == 3))
+                 if (e.RowIndex >= 0 && (e.ColumnIndex == colPort.Index || e.ColumnIndex == colIp.Index))
                      dgvPrinters.Cursor = Cursors.Hand;
              };
              dgvPrinters.CellMouseLeave += (s, e) =>
