@@ -306,11 +306,9 @@ namespace VeltaVo
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
             try
             {
-                var colIp   = "ColIp";   // Local IP column
-
                 // Only the IP column reacts; double-clicking Port would start editing that cell
                 // instead.
-                if (dgvPrinters.Columns[e.ColumnIndex].Name == colIp)
+                if (dgvPrinters.Columns[e.ColumnIndex].Name == "ColIp")
                 {
                     var config = dgvPrinters.Rows[e.RowIndex].DataBoundItem as PrinterConfig;
                     if (config != null)
