@@ -668,8 +668,8 @@ namespace VeltaVo.Core
                             ev.Graphics.PageUnit = GraphicsUnit.Display;
                             
                             // Convert Image Pixels (203 DPI) to Display Units (1/100 inch)
-                            float drawW = (float)img.Width / 203f * 100f;
-                            float drawH = (float)img.Height / 203f * 100f;
+                            float drawW = img.Width / 203f * 100f;
+                            float drawH = img.Height / 203f * 100f;
                             
                             // Scale down horizontally if image is wider than printable area (safety fallback)
                             float pageW = ev.PageSettings.PaperSize.Width;
