@@ -281,7 +281,6 @@ namespace VeltaVo
              // are handled in DgvPrinters_CellContentClick.
              dgvPrinters.Columns.Add(btnDelete);
 
-             // --- Optimizations ---
              // Hand cursor on hover for Port and IP cells
              dgvPrinters.CellMouseEnter += (s, e) =>
              {

@@ -84,12 +84,12 @@ namespace VeltaVo.Core
             // Signal activity start
             OnActivity?.Invoke();
 
-            // 1. Mark as "Queued" immediately so UI shows orange even while waiting for lock
+            // Mark as "Queued" immediately so UI shows orange even while waiting for lock
             LogManager.Log($"[PrinterManager] Job Queued for {printerName} (Cloud: {isCloud})");
 
             var printerLock = GetLock(printerName);
 
-            // 2. Wait for our turn with a 60-second timeout to prevent deadlock
+            // Wait for our turn with a 60-second timeout to prevent deadlock
             if (!await printerLock.WaitAsync(60000))
             {
                 // WaitAsync returned false, so the slot was never taken and must not be released.
@@ -98,15 +98,15 @@ namespace VeltaVo.Core
                 return;
             }
 
-            // 3. We now have exclusive access to this specific printer. RUN THE ACTUAL PRINT
+            // We now have exclusive access to this specific printer. RUN THE ACTUAL PRINT
             try 
             {
                 LogManager.Log($"[PrinterManager] Lock acquired for {printerName}. Starting print...");
 
-                // 3.1 Count Usage
+                // Count Usage
                 Utils.UsageTracker.IncrementAndCheck(isCloud);
 
-                // 3.2 Enforce Internet Connectivity
+                // Enforce Internet Connectivity
                 if (!Utils.UsageTracker.CheckInternetRequirement())
                 {
                     // This return still runs the finally block, so the printer's slot is freed for
@@ -121,7 +121,7 @@ namespace VeltaVo.Core
                 int actualWidth = width;
                 int actualHeight = height;
 
-                // 3.5 Handle XML Receipt (ePos-Print)
+                // Handle XML Receipt (ePos-Print)
                 if (content.Trim().StartsWith("<"))
                 {
                     // A null content throws at the Trim above and lands in the catch below. An XML
@@ -187,7 +187,7 @@ namespace VeltaVo.Core
             }
             finally 
             {
-                // 4. ALWAYS release the lock so the next printer/job can start
+                // ALWAYS release the lock so the next printer/job can start
                 printerLock.Release();
             }
         }
@@ -267,7 +267,7 @@ namespace VeltaVo.Core
             
             string trimmed = text.Trim();
 
-            // 0. RAW BINARY DETECTION (Base64 check)
+            // RAW BINARY DETECTION (Base64 check)
             // ePos-Print 'raw' type often sends already formatted bytes encoded in Base64
             if (trimmed.Length > 20 && !trimmed.Contains(" ") && !trimmed.Contains("<"))
             {
@@ -287,7 +287,7 @@ namespace VeltaVo.Core
                 }
             }
             
-            // 1. XML / ePos Detection
+            // XML / ePos Detection
             if (trimmed.StartsWith("<"))
             {
                 // XML with neither tag falls through and is printed below as plain text, markup
@@ -310,7 +310,7 @@ namespace VeltaVo.Core
                 }
             }
 
-            // 2. Plain Text Processing
+            // Plain Text Processing
             try 
             {
                 // QR CODE COMMAND
@@ -392,7 +392,7 @@ namespace VeltaVo.Core
                 Bitmap bmp = null;
                 bool isRawRaster = false;
 
-                // 1. ATTEMPT RAW RASTER DECODE (What ePos SDK sends for native Arabic)
+                // ATTEMPT RAW RASTER DECODE (What ePos SDK sends for native Arabic)
                 // PNG and JPEG files are known by their first bytes and skip this step.
                 bool isEncodedImage = rawBytes.Length > 3 && ((rawBytes[0] == 0x89 && rawBytes[1] == 0x50 && rawBytes[2] == 0x4E && rawBytes[3] == 0x47) || (rawBytes[0] == 0xFF && rawBytes[1] == 0xD8 && rawBytes[2] == 0xFF));
                 if (width == 0 && rawBytes.Length > 100 && !isEncodedImage)
@@ -412,7 +412,7 @@ namespace VeltaVo.Core
                     }
                 }
 
-                // 2. FALLBACK TO EXPLICIT WIDTH
+                // FALLBACK TO EXPLICIT WIDTH
                 if (bmp == null && width > 0 && rawBytes.Length >= (width * Math.Max(1, height) / 8))
                 {
                     // This path needs a full image's worth of bits: 576 by 200 requires 576*200/8
@@ -421,7 +421,7 @@ namespace VeltaVo.Core
                     try { bmp = ConvertRasterToBitmap(rawBytes, width, height); isRawRaster = true; LogManager.Log($"[PrinterManager] Interpreted as Raster Image: {width}x{height}"); } catch { }
                 }
 
-                // 2. ATTEMPT GENERIC IMAGE DECODE (PNG/JPG)
+                // ATTEMPT GENERIC IMAGE DECODE (PNG/JPG)
                 if (bmp == null)
                 {
                     try 
@@ -438,7 +438,7 @@ namespace VeltaVo.Core
 
                 if (bmp != null)
                 {
-                    // 3. NORMALIZATION
+                    // NORMALIZATION
                     if (bmp.Width > 576)
                     {
                         int targetW = 576;
@@ -467,7 +467,7 @@ namespace VeltaVo.Core
                         bmp = resized;
                     }
 
-                    // 4. PRINT
+                    // PRINT
                     if (isRawRaster)
                     {
                         // NO DITHERING for raw rasters - preserve high quality from SDK
